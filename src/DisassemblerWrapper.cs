@@ -25,7 +25,7 @@ namespace Debugger
         {
             // A relative path, so it resolves against the current working directory, not the
             // executable's folder.
-            this.DisassemblerPath = ".\\disasm32.exe";
+            this.DisassemblerPath = Path.Combine(".", "disasm32.exe");
             this.TempPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         }
 
