@@ -66,10 +66,10 @@ namespace Debugger
                     // Each line must start with an 8-digit hex address. For example "00000010"
                     // with offset 0x401000 gives 0x401010, written as "00401010". The uint sum
                     // wraps on overflow.
-                    uint PatchedDisassemlyAddress = Convert.ToUInt32(ProcessOutputLines[i].Remove(8), 16) + PatchOffset;
+                    uint PatchedDisassemblyAddress = Convert.ToUInt32(ProcessOutputLines[i].Remove(8), 16) + PatchOffset;
                     // Only the first 8 characters are replaced, so the rest of the line stays the
                     // same.
-                    ProcessOutputLines[i] = PatchedDisassemlyAddress.ToString("X8") + ProcessOutputLines[i].Substring(8);
+                    ProcessOutputLines[i] = PatchedDisassemblyAddress.ToString("X8") + ProcessOutputLines[i].Substring(8);
                 }
             }
 
