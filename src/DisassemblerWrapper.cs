@@ -74,8 +74,7 @@ namespace Debugger
             }
 
             // Combine all lines of the process' output.
-            string CombinedLines = ProcessOutputLines.Aggregate((x, y) => x + "\n" + y);
-            return CombinedLines;
+            return ProcessOutputLines.Aggregate((x, y) => x + "\n" + y);
         }
 
         /// <summary>

@@ -39,8 +39,7 @@ namespace Debugger
             string[] DisassemblyLines = DisassembledInstructions.SplitLines(true);
             // Drops the last line and rejoins the rest with CRLF to match the report's line
             // endings.
-            string TrimmedDisassemblyLines = DisassemblyLines.Take(DisassemblyLines.Length - 1).Aggregate((x, y) => x + "\r\n" + y);
-            return TrimmedDisassemblyLines;
+            return DisassemblyLines.Take(DisassemblyLines.Length - 1).Aggregate((x, y) => x + "\r\n" + y);
         }
 
         /// <summary>
